@@ -566,12 +566,11 @@ namespace Segmentation
 						while ( ( !cur.Joins ( vector ) ) && ( ( vector.leftGroup == cur.leftGroup ) && ( vector.leftGroup != vector.rightGroup ) ) )
 						{
 							prev = PrevVector ( vector );
-							vector = prev;
-
 							if ( ( prev.leftGroup != cur.leftGroup ) || ( prev.leftGroup == prev.rightGroup ) )
 							{
 								break;
 							}
+							vector = prev;
 						}
 
 						if ( ( cur.Joins ( vector ) ) && ( ( vector.leftGroup == cur.leftGroup ) && ( vector.leftGroup != vector.rightGroup ) ) )
@@ -592,12 +591,11 @@ namespace Segmentation
 										while ( ( !cur.Joins ( vector ) ) && ( ( vector.leftGroup == cur.leftGroup ) && ( vector.leftGroup != vector.rightGroup ) ) )
 										{
 											prev = PrevVector ( vector );
-											vector = prev;
-
 											if ( ( prev.leftGroup != cur.leftGroup ) || ( prev.leftGroup == prev.rightGroup ) )
 											{
 												break;
 											}
+											vector = prev;
 										}
 									}
 								}
@@ -691,12 +689,11 @@ namespace Segmentation
 					while ( ( !cur.Joins ( vector ) ) && ( ( vector.leftGroup == cur.leftGroup ) && ( vector.leftGroup != vector.rightGroup ) ) )
 					{
 						prev = PrevVector ( vector );
-						vector = prev;
-
 						if ( ( prev.leftGroup != cur.leftGroup ) || ( prev.leftGroup == prev.rightGroup ) )
 						{
 							break;
 						}
+						vector = prev;
 					}
 					
 					if ( ( cur.Joins ( vector ) ) && ( ( vector.leftGroup == cur.leftGroup ) && ( vector.leftGroup != vector.rightGroup ) ) )
@@ -717,12 +714,11 @@ namespace Segmentation
 									while ( ( !cur.Joins ( vector ) ) && ( ( vector.leftGroup == cur.leftGroup ) && ( vector.leftGroup != vector.rightGroup ) ) )
 									{
 										prev = PrevVector ( vector );
-										vector = prev;
-
 										if ( ( prev.leftGroup != cur.leftGroup ) || ( prev.leftGroup == prev.rightGroup ) )
 										{
 											break;
 										}
+										vector = prev;
 									}
 								}
 							}

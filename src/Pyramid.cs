@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.Collections;
 
 namespace Segmentation
@@ -189,6 +190,50 @@ namespace Segmentation
         }
 
         /// <summary>
+        /// Wczytuje kolory obrazka do baseValue, a kolory wezlow poziomu 0 do pyramidValue
+        /// </summary>
+        private void ReadBitmap(Bitmap photo)
+        {
+            ReadValues(photo, baseValue);
+            if (level0Scale == 1.0f)
+            {
+                Array.Copy(baseValue, pyramidValue, baseValue.Length);
+            }
+            else
+            {
+                using (Bitmap small = new Bitmap(photo, width0, height0))
+                {
+                    ReadValues(small, pyramidValue);
+                }
+            }
+            for (int i = 0; i < width0 * height0; i++)
+            {
+                pyramidArea[i] = 1;
+            }
+        }
+
+        /// <summary>
+        /// Wpisuje kolejno R, G, B kazdego piksela
+        /// </summary>
+        private static unsafe void ReadValues(Bitmap bitmap, float[] values)
+        {
+            BitmapData data = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height),
+                ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+            int i = 0;
+            for (int y = 0; y < bitmap.Height; y++)
+            {
+                byte* pixel = (byte*)data.Scan0 + y * data.Stride;
+                for (int x = 0; x < bitmap.Width; x++, pixel += 3)
+                {
+                    values[i++] = pixel[2];
+                    values[i++] = pixel[1];
+                    values[i++] = pixel[0];
+                }
+            }
+            bitmap.UnlockBits(data);
+        }
+
+        /// <summary>
         /// Returns color of pixel on given coordinates;
         /// </summary>
         public unsafe Color GetColor(int x, int y)
@@ -265,6 +310,113 @@ namespace Segmentation
             }
             records.Add(r);
             borders.Compute();
+        }
+
+        /// <summary>
+        /// Scala grupy pod dwoma pikselami, jezeli sie stykaja
+        /// </summary>
+        public unsafe void Merge(int x1, int y1, int x2, int y2)
+        {
+            int group1 = GetGroup(x1, y1);
+            int group2 = GetGroup(x2, y2);
+            ArrayList oldGroupsIds = new ArrayList();
+            oldGroupsIds.Add(group1);
+            if (group2 != group1)
+            {
+                oldGroupsIds.Add(group2);
+            }
+
+            ArrayList nodes = new ArrayList();
+            for (int i = 0; i < oldGroupsIds.Count; i++)
+            {
+                nodes.AddRange(((Group)groups[(int)oldGroupsIds[i]]).nodes);
+            }
+
+            ArrayList newGroupsIds = new ArrayList();
+            fixed (float* pyramidValuePointer = pyramidValue)
+            fixed (int* pyramidAreaPointer = pyramidArea)
+            fixed (int* pyramidParentPointer = pyramidParent)
+            fixed (int* mainEdgesPointer = mainEdges)
+            {
+                AssignToGroups(pyramidValuePointer, pyramidAreaPointer, pyramidParentPointer, mainEdgesPointer, nodes, newGroupsIds);
+            }
+            Apply(new Record(this, 0, oldGroupsIds, newGroupsIds));
+        }
+
+        /// <summary>
+        /// Wydziela z grupy pod pikselem czesc wezla, ktory ja trzyma, lezaca pod pikselem
+        /// </summary>
+        public unsafe void Split(int x, int y)
+        {
+            ArrayList oldGroupsIds = new ArrayList();
+            ArrayList newGroupsIds = new ArrayList();
+            fixed (float* pyramidValuePointer = pyramidValue)
+            fixed (int* pyramidAreaPointer = pyramidArea)
+            fixed (int* pyramidParentPointer = pyramidParent)
+            fixed (int* mainEdgesPointer = mainEdges)
+            fixed (int* pyramidGroupPointer = pyramidGroup)
+            fixed (int* baseParentPointer = baseParent)
+            {
+                int node = Ancestor(pyramidParentPointer, pyramidGroupPointer, baseParentPointer, x, y);
+                int part = PreAncestor(pyramidParentPointer, pyramidGroupPointer, baseParentPointer, x, y);
+                Group g = (Group)groups[pyramidGroup[node]];
+                oldGroupsIds.Add(g.id);
+
+                ArrayList rest = new ArrayList();
+                for (int i = 0; i < g.nodes.Count; i++)
+                {
+                    if ((int)g.nodes[i] != node)
+                    {
+                        rest.Add(g.nodes[i]);
+                    }
+                }
+                if (part == -1)
+                {
+                    part = node;
+                }
+                else
+                {
+                    for (int child = pyramidChild[node]; child != -1; child = pyramidSib[child])
+                    {
+                        if (child != part)
+                        {
+                            rest.Add(child);
+                        }
+                    }
+                }
+
+                ArrayList partNodes = new ArrayList();
+                partNodes.Add(part);
+                newGroupsIds.Add(groups.Count);
+                groups.Add(new Group(this, partNodes));
+                AssignToGroups(pyramidValuePointer, pyramidAreaPointer, pyramidParentPointer, mainEdgesPointer, rest, newGroupsIds);
+            }
+            Apply(new Record(this, 1, oldGroupsIds, newGroupsIds));
+        }
+
+        /// <summary>
+        /// Wykonuje nowa modyfikacje scalenia lub podzialu i wylicza granice nowych grup
+        /// </summary>
+        private void Apply(Record r)
+        {
+            r.Do(false);
+            currentRecord++;
+            if (records.Count - currentRecord > 0)
+            {
+                records.RemoveRange(currentRecord, records.Count - currentRecord);
+            }
+            records.Add(r);
+
+            borders.Compute(r.oldGroups, r.newGroups);
+            for (int i = 0; i < r.newGroups.Count; i++)
+            {
+                Smooth((int)r.newGroups[i], borders.factor);
+            }
+            ArrayList sasiedzi = borders.NeighbourGroups(r.newGroups);
+            for (int i = 0; i < sasiedzi.Count; i++)
+            {
+                Smooth((int)sasiedzi[i], borders.factor);
+            }
         }
 
         /// <summary>

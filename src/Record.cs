@@ -214,5 +214,17 @@ namespace Segmentation
                 this.done = false;
             }
         }
+
+        /// <summary>
+        /// Wpisz id grup do baseGroup ich pikseli
+        /// </summary>
+        private void UpdateBaseGroup(ArrayList groups)
+        {
+            for (int i = 0; i < groups.Count; i++)
+            {
+                Group g = (Group)pyr.groups[(int)groups[i]];
+                g.SetBaseGroup(new float[3]);
+            }
+        }
     }
 }

@@ -216,6 +216,10 @@ public class Segmentator {
 		}
 	}
 
+	public int LevelCount(){
+		return pyramid.levelCount;
+	}
+
 	public void SetLevel(int level){
 		pyramid.SetLevel(level);
 	}
@@ -421,6 +425,7 @@ public class Segmentator {
 			}else if (boundary.GetLength(0) >= 2) {
 				polygon.AddCurve(boundary);
 				pp.AddCurve(boundary);
+				polygon.CloseFigure();
 				Region reg = new Region(polygon);
 				if (assembly.external){
 					groupRegion.Union(reg);

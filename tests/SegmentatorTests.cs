@@ -1,0 +1,218 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Segmentation.Tests
+{
+    public class SegmentatorTests
+    {
+        const int W = 64, H = 48, Level = 3;
+        // points inside the disc, the square, its hole and the background
+        static readonly Point Disc = new Point(19, 17), Square = new Point(39, 12), Hole = new Point(45, 19), Background = new Point(5, 5);
+
+        static Segmentator Segment(int level)
+        {
+            Segmentator s = new Segmentator(Photos.Make(W, H), 1);
+            s.MakePyramid();
+            s.SetLevel(level);
+            s.SetSmoothness(1);
+            s.SetImage();
+            return s;
+        }
+
+        static Color At(Segmentator s, Point p)
+        {
+            return s.GetImage().GetPixel(p.X, p.Y);
+        }
+
+        static int Count(Bitmap image, Color color)
+        {
+            int n = 0;
+            for (int y = 0; y < image.Height; y++)
+                for (int x = 0; x < image.Width; x++)
+                    if (image.GetPixel(x, y).ToArgb() == color.ToArgb()) n++;
+            return n;
+        }
+
+        [Fact]
+        public void EveryLevelIsSetAndPaintsEachRegionInItsMeanColour()
+        {
+            Segmentator s = new Segmentator(Photos.Make(W, H), 1);
+            s.MakePyramid();
+            Assert.True(Task.Run(() =>
+            {
+                for (int level = 0; level < s.LevelCount(); level++) s.SetLevel(level);
+            }).Wait(TimeSpan.FromMinutes(2)), "SetLevel did not return");
+
+            s = Segment(Level);
+            Assert.True(Photos.Distance(Photos.Colors[1], At(s, Disc)) < 20);
+            Assert.True(Photos.Distance(Photos.Colors[2], At(s, Square)) < 20);
+            Assert.True(Photos.Distance(Photos.Colors[0], At(s, Hole)) < 20);
+            Assert.True(Photos.Distance(Photos.Colors[0], At(s, Background)) < 20);
+        }
+
+        [Fact]
+        public void OutlinesAloneAreBlackOnWhite()
+        {
+            Segmentator s = Segment(Level);
+            s.colors = false;
+            s.outlines = true;
+            s.SetImage();
+            int black = Count(s.GetImage(), Color.Black), white = Count(s.GetImage(), Color.White);
+            Assert.True(black > 0 && white > 0);
+            Assert.Equal(W * H, black + white);
+        }
+
+        [Fact]
+        public void SelectOutlinesTheRegionInBlueAndUnSelectPaintsItAway()
+        {
+            Segmentator s = Segment(Level);
+            s.Select(Disc.X, Disc.Y);
+            Bitmap image = s.GetImage();
+            int blue = 0;
+            for (int y = 0; y < H; y++)
+                for (int x = 0; x < W; x++)
+                    if (image.GetPixel(x, y).ToArgb() == Color.Blue.ToArgb())
+                    {
+                        blue++;
+                        Assert.True(Math.Abs(x - Disc.X) < 12 && Math.Abs(y - Disc.Y) < 12);
+                    }
+            Assert.True(blue > 0);
+
+            s.UnSelect(Disc.X, Disc.Y);
+            s.UpdateImage();
+            Assert.Equal(0, Count(s.GetImage(), Color.Blue));
+        }
+
+        [Fact]
+        public void SetColorRepaintsTheRegionAndUndoRedoSwitchIt()
+        {
+            Segmentator s = Segment(Level);
+            Color red = s.GetColor(Disc.X, Disc.Y), background = At(s, Background);
+            Assert.True(Photos.Distance(Photos.Colors[1], red) < 20);
+            Assert.False(s.Undoable());
+
+            s.SetColor(Color.Yellow, Disc.X, Disc.Y);
+            s.UpdateImage();
+            Assert.Equal(Color.Yellow.ToArgb(), s.GetColor(Disc.X, Disc.Y).ToArgb());
+            Assert.Equal(Color.Yellow.ToArgb(), At(s, Disc).ToArgb());
+            Assert.Equal(background, At(s, Background));
+
+            Assert.True(s.Undoable());
+            s.Undo();
+            s.UpdateImage();
+            Assert.Equal(red, s.GetColor(Disc.X, Disc.Y));
+            Assert.True(Photos.Distance(red, At(s, Disc)) <= 3);
+
+            Assert.True(s.Redoable());
+            s.Redo();
+            s.UpdateImage();
+            Assert.Equal(Color.Yellow.ToArgb(), At(s, Disc).ToArgb());
+            Assert.False(s.Redoable());
+        }
+
+        [Fact]
+        public void UndoOfALevelChangeBringsBackTheEarlierRegions()
+        {
+            Segmentator s = Segment(Level);
+            Bitmap before = (Bitmap)s.GetImage().Clone();
+            s.SetLevel(Level - 1);
+            s.SetImage();
+
+            Assert.Equal(Level, s.Undo());
+            s.UpdateImage();
+            // UpdateImage repaints the regions; pixels that no region covered keep what was there
+            for (int y = 0; y < H; y++)
+                for (int x = 0; x < W; x++)
+                    if (before.GetPixel(x, y).ToArgb() != Color.White.ToArgb())
+                        Assert.Equal(before.GetPixel(x, y), s.GetImage().GetPixel(x, y));
+            Assert.Equal(Level - 1, s.Redo());
+        }
+
+        [Fact]
+        public void TutorialGetsALinePerOutline()
+        {
+            Segmentator s = Segment(Level);
+            StringWriter tw = new StringWriter();
+            s.generateTutorial = true;
+            s.tw = tw;
+            s.stringScale = 1;
+            s.SetImage();
+            string[] lines = tw.ToString().Trim().Split('\n');
+            foreach (string line in lines)
+                Assert.Matches(@"^1[56] 0 \d+ \d+ \d+ [01]( \d+ \d+)+ *\r?$", line);
+            Color red = s.GetColor(Disc.X, Disc.Y);
+            Assert.Contains(lines, l => l.StartsWith("16 0 " + red.R + " " + red.G + " " + red.B + " 1 "));
+
+            s.Select(Disc.X, Disc.Y);
+            Assert.StartsWith("18 0 0 0 255 1 ", tw.ToString().Substring(tw.ToString().TrimEnd().LastIndexOf('\n') + 1));
+        }
+
+        [Fact]
+        public void MergeJoinsTouchingRegionsOnlyAndUndoRedoStepThrough()
+        {
+            Segmentator s = Segment(Level);
+            Color disc = s.GetColor(Disc.X, Disc.Y), square = s.GetColor(Square.X, Square.Y);
+            s.Merge(Disc.X, Disc.Y, Square.X, Square.Y);
+            s.UpdateImage();
+            Assert.Equal(disc, s.GetColor(Disc.X, Disc.Y));
+            Assert.Equal(square, s.GetColor(Square.X, Square.Y));
+
+            // two neighbouring pixels in different regions
+            int x = Disc.X;
+            while (s.GetColor(x + 1, Disc.Y) == disc) x++;
+            Color other = s.GetColor(x + 1, Disc.Y);
+            s.Merge(x, Disc.Y, x + 1, Disc.Y);
+            s.UpdateImage();
+            Color joint = s.GetColor(x, Disc.Y);
+            Assert.Equal(joint, s.GetColor(x + 1, Disc.Y));
+            Assert.True(joint.R > Math.Min(disc.R, other.R) && joint.R < Math.Max(disc.R, other.R));
+            Color painted = At(s, Disc);
+            Assert.True(Photos.Distance(joint, painted) <= 3);
+            Assert.Equal(painted, s.GetImage().GetPixel(x + 1, Disc.Y));
+
+            s.Undo();
+            s.UpdateImage();
+            Assert.Equal(disc, s.GetColor(Disc.X, Disc.Y));
+            Assert.Equal(other, s.GetColor(x + 1, Disc.Y));
+            Assert.NotEqual(At(s, Disc), s.GetImage().GetPixel(x + 1, Disc.Y));
+            s.Redo();
+            s.UpdateImage();
+            Assert.Equal(painted, s.GetImage().GetPixel(x + 1, Disc.Y));
+        }
+
+        [Fact]
+        public void SplitMakesThePartUnderThePointARegionAndUndoRedoStepThrough()
+        {
+            Segmentator s = Segment(TopLevel());
+            Color whole = s.GetColor(Disc.X, Disc.Y);
+            Assert.Equal(whole, s.GetColor(W - 1, H - 1));
+
+            s.Split(Disc.X, Disc.Y);
+            s.UpdateImage();
+            Color part = s.GetColor(Disc.X, Disc.Y);
+            Assert.NotEqual(whole, part);
+            Assert.NotEqual(part, s.GetColor(W - 1, H - 1));
+            Color painted = At(s, Disc);
+            Assert.NotEqual(painted, At(s, new Point(W - 1, H - 1)));
+
+            s.Undo();
+            s.UpdateImage();
+            Assert.Equal(whole, s.GetColor(Disc.X, Disc.Y));
+            Assert.Equal(At(s, new Point(W - 1, H - 1)), At(s, Disc));
+            Assert.True(s.Redoable());
+            s.Redo();
+            s.UpdateImage();
+            Assert.Equal(painted, At(s, Disc));
+        }
+
+        static int TopLevel()
+        {
+            Segmentator s = new Segmentator(new Bitmap(W, H), 1);
+            s.MakePyramid();
+            return s.LevelCount() - 1;
+        }
+    }
+}
