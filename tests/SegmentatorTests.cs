@@ -37,14 +37,15 @@ namespace Segmentation.Tests
         }
 
         [Fact]
-        public void EveryLevelIsSetAndPaintsEachRegionInItsMeanColour()
+        public async Task EveryLevelIsSetAndPaintsEachRegionInItsMeanColour()
         {
             Segmentator s = new Segmentator(Photos.Make(W, H), 1);
             s.MakePyramid();
-            Assert.True(Task.Run(() =>
+            Task levels = Task.Run(() =>
             {
                 for (int level = 0; level < s.LevelCount(); level++) s.SetLevel(level);
-            }).Wait(TimeSpan.FromMinutes(2)), "SetLevel did not return");
+            });
+            Assert.True(await Task.WhenAny(levels, Task.Delay(TimeSpan.FromMinutes(2))) == levels, "SetLevel did not return");
 
             s = Segment(Level);
             Assert.True(Photos.Distance(Photos.Colors[1], At(s, Disc)) < 20);
