@@ -162,10 +162,15 @@ namespace Segmentation
                         int other = pyr.pyramidParent[neighbour];
                         int ox = (other - parentOffset) % parentWidth;
                         int oy = (other - parentOffset) / parentWidth;
-                        if (Math.Abs(ox - x) <= 1 && Math.Abs(oy - y) <= 1 && Distance(node, other) < bestDistance)
+                        if (other == best || Math.Abs(ox - x) > 1 || Math.Abs(oy - y) > 1)
+                        {
+                            continue;
+                        }
+                        float distance = Distance(node, other);
+                        if (distance < bestDistance)
                         {
                             best = other;
-                            bestDistance = Distance(node, other);
+                            bestDistance = distance;
                         }
                     }
                     if (best != parent && !IsArticulation(node, parent, width))
