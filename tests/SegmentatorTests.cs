@@ -55,6 +55,36 @@ namespace Segmentation.Tests
         }
 
         [Fact]
+        public void SmoothnessMovesOnlyTheBordersAndKeepsEachShapesColour()
+        {
+            Segmentator s = Segment(Level);
+            s.SetSmoothness(0);
+            s.SetImage();
+            Bitmap sharp = (Bitmap)s.GetImage().Clone();
+            s.SetSmoothness(10);
+            s.SetImage();
+            Bitmap smooth = s.GetImage();
+
+            int changed = 0;
+            for (int y = 0; y < H; y++)
+                for (int x = 0; x < W; x++)
+                    if (smooth.GetPixel(x, y) != sharp.GetPixel(x, y))
+                    {
+                        changed++;
+                        // a changed pixel lies near a pixel of another region in the sharp image
+                        bool nearBorder = false;
+                        for (int dy = -3; dy <= 3; dy++)
+                            for (int dx = -3; dx <= 3; dx++)
+                                if (x + dx >= 0 && x + dx < W && y + dy >= 0 && y + dy < H
+                                    && sharp.GetPixel(x + dx, y + dy) != sharp.GetPixel(x, y)) nearBorder = true;
+                        Assert.True(nearBorder, "changed far from a border at " + x + "," + y);
+                    }
+            Assert.True(changed > 0);
+            foreach (Point p in new[] { Disc, Square, Hole, Background })
+                Assert.Equal(sharp.GetPixel(p.X, p.Y), smooth.GetPixel(p.X, p.Y));
+        }
+
+        [Fact]
         public void OutlinesAloneAreBlackOnWhite()
         {
             Segmentator s = Segment(Level);
