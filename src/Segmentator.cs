@@ -138,14 +138,14 @@ public class Segmentator {
 	}
 
 		public Color GetColor(int x, int y){
-			x = (int)Math.Round(x/scale);
-			y = (int)Math.Round(y/scale);
+			x = (int)(x/scale);
+			y = (int)(y/scale);
 			return pyramid.GetColor(x,y);
 		}
 
 		public void SetColor(Color color, int x, int y){
-			x = (int)Math.Round(x/scale);
-			y = (int)Math.Round(y/scale);
+			x = (int)(x/scale);
+			y = (int)(y/scale);
 			pyramid.SetColor(color,x,y);
 			int lastRecord = pyramid.records.Count - 1;
 			Record rr = (Record)pyramid.records[lastRecord];
@@ -155,15 +155,15 @@ public class Segmentator {
 		}
 
 	public void Select(int x, int y){
-		x = (int)Math.Round(x/scale);
-		y = (int)Math.Round(y/scale);
+		x = (int)(x/scale);
+		y = (int)(y/scale);
 		int groupId = pyramid.GetGroup(x,y);
 		SelectGroup(groupId);
 	}
 
 	public void UnSelect(int x, int y){
-		x = (int)Math.Round(x/scale);
-		y = (int)Math.Round(y/scale);
+		x = (int)(x/scale);
+		y = (int)(y/scale);
 		int groupId = pyramid.GetGroup(x,y);
 		newGroups = new ArrayList();
 		newGroups.Add(groupId);
@@ -175,8 +175,8 @@ public class Segmentator {
 	}
 
 	public void Split(int x, int y){
-		x = (int)Math.Round(x/scale);
-		y = (int)Math.Round(y/scale);
+		x = (int)(x/scale);
+		y = (int)(y/scale);
 		pyramid.Split(x,y);
 
 		int lastRecord = pyramid.records.Count - 1;
@@ -191,10 +191,10 @@ public class Segmentator {
 	}
 
 	public void Merge(int x1, int y1, int x2, int y2){
-		x1 = (int)Math.Round(x1/scale);
-		x2 = (int)Math.Round(x2/scale);
-		y1 = (int)Math.Round(y1/scale);
-		y2 = (int)Math.Round(y2/scale);
+		x1 = (int)(x1/scale);
+		x2 = (int)(x2/scale);
+		y1 = (int)(y1/scale);
+		y2 = (int)(y2/scale);
 		pyramid.Merge(x1,y1,x2,y2);
 
 		int lastRecord = pyramid.records.Count - 1;
