@@ -310,6 +310,7 @@ namespace Segmentation
             }
             records.Add(r);
             borders.Compute();
+            Smooth(borders.factor);
         }
 
         /// <summary>

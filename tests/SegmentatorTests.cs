@@ -52,6 +52,14 @@ namespace Segmentation.Tests
             Assert.True(Photos.Distance(Photos.Colors[2], At(s, Square)) < 20);
             Assert.True(Photos.Distance(Photos.Colors[0], At(s, Hole)) < 20);
             Assert.True(Photos.Distance(Photos.Colors[0], At(s, Background)) < 20);
+
+            // a zoomed image is painted at its scale with no call to SetSmoothness
+            Segmentator zoomed = new Segmentator(Photos.Make(W, H), 2);
+            zoomed.MakePyramid();
+            zoomed.SetLevel(Level);
+            zoomed.SetImage();
+            foreach (Point p in new[] { Disc, Square, Hole, Background })
+                Assert.Equal(At(s, p), zoomed.GetImage().GetPixel(2 * p.X, 2 * p.Y));
         }
 
         [Fact]
@@ -124,6 +132,14 @@ namespace Segmentation.Tests
             Color red = s.GetColor(Disc.X, Disc.Y), background = At(s, Background);
             Assert.True(Photos.Distance(Photos.Colors[1], red) < 20);
             Assert.False(s.Undoable());
+
+            // at scale 2 each image pixel, up to the last, reads the photo pixel under it
+            Segmentator zoomed = new Segmentator(Photos.Make(W, H), 2);
+            zoomed.MakePyramid();
+            zoomed.SetLevel(Level);
+            for (int y = 0; y < 2 * H; y++)
+                for (int x = 0; x < 2 * W; x++)
+                    Assert.Equal(s.GetColor(x / 2, y / 2), zoomed.GetColor(x, y));
 
             s.SetColor(Color.Yellow, Disc.X, Disc.Y);
             s.UpdateImage();
