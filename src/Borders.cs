@@ -332,6 +332,18 @@ namespace Segmentation
 		}
 		public  void SetBorders ()
 		{
+			//_indices of the pieces of each group, so that a group looks only at its own pieces
+			Hashtable groupPieces = new Hashtable ();
+			for ( int i = 0; i < pieces.Count; i++ )
+			{
+				BorderPiece piece = ( BorderPiece ) pieces [i];
+				foreach ( int id in new int [] { piece.leftGroupId, piece.rightGroupId } )
+				{
+					if ( groupPieces [id] == null ) groupPieces [id] = new ArrayList ();
+					( ( ArrayList ) groupPieces [id] ).Add ( i );
+				}
+			}
+
 			for ( int index = 0; index < pyr.groups.Count; index++ )
 			{
 				Group g = ( Group ) pyr.groups [index];
@@ -340,8 +352,9 @@ namespace Segmentation
 					Border border = new Border ( g.id );
 					
 					ArrayList piecesIndices = new ArrayList ();  
+					ArrayList ownPieces = groupPieces [g.id] == null ? new ArrayList () : ( ArrayList ) groupPieces [g.id];
 
-					for ( int i = 0; i < pieces.Count; i++ )
+					foreach ( int i in ownPieces )
 					{
 						BorderPiece piece = ( BorderPiece ) pieces [i];
 						//_Wir wollen keine Pieces mit einer outdated Nachbn

@@ -47,6 +47,12 @@ namespace Segmentation.Tests
             });
             Assert.True(await Task.WhenAny(levels, Task.Delay(TimeSpan.FromMinutes(2))) == levels, "SetLevel did not return");
 
+            // the finest level of a larger photo takes seconds, not minutes
+            Segmentator large = new Segmentator(Photos.Make(200, 150), 1);
+            large.MakePyramid();
+            Task finest = Task.Run(() => large.SetLevel(0));
+            Assert.True(await Task.WhenAny(finest, Task.Delay(TimeSpan.FromSeconds(30))) == finest, "SetLevel(0) took over 30 s");
+
             s = Segment(Level);
             Assert.True(Photos.Distance(Photos.Colors[1], At(s, Disc)) < 20);
             Assert.True(Photos.Distance(Photos.Colors[2], At(s, Square)) < 20);
