@@ -341,6 +341,18 @@ namespace Segmentation
             {
                 AssignToGroups(pyramidValuePointer, pyramidAreaPointer, pyramidParentPointer, mainEdgesPointer, nodes, newGroupsIds);
             }
+            if (newGroupsIds.Count == oldGroupsIds.Count)
+            {
+                // nothing was joined: each new group keeps the colour of the group it stands for
+                for (int i = 0; i < oldGroupsIds.Count; i++)
+                {
+                    Group oldGroup = (Group)groups[(int)oldGroupsIds[i]];
+                    Group newGroup = (Group)groups[(int)newGroupsIds[i]];
+                    newGroup.groupValue0 = oldGroup.groupValue0;
+                    newGroup.groupValue1 = oldGroup.groupValue1;
+                    newGroup.groupValue2 = oldGroup.groupValue2;
+                }
+            }
             Apply(new Record(this, 0, oldGroupsIds, newGroupsIds));
         }
 

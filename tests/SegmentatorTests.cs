@@ -212,6 +212,12 @@ namespace Segmentation.Tests
             s.UpdateImage();
             Assert.Equal(disc, s.GetColor(Disc.X, Disc.Y));
             Assert.Equal(square, s.GetColor(Square.X, Square.Y));
+            // a merge that joins nothing keeps a recoloured region's colour
+            s.SetColor(Color.Yellow, Disc.X, Disc.Y);
+            s.Merge(Disc.X, Disc.Y, Square.X, Square.Y);
+            Assert.Equal(Color.Yellow.ToArgb(), s.GetColor(Disc.X, Disc.Y).ToArgb());
+            s.Undo();
+            s.Undo();
 
             // two neighbouring pixels in different regions
             int x = Disc.X;
