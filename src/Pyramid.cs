@@ -461,6 +461,10 @@ namespace Segmentation
                         Smooth(ind, borders.factor);
                     }
                 }
+                else if (r.type == 3)
+                {
+                    Smooth(borders.factor);
+                }
             }
         }
 
@@ -493,6 +497,10 @@ namespace Segmentation
                         Smooth(ind, borders.factor);
                     }
                 }                
+                else if (r.type == 3)
+                {
+                    Smooth(borders.factor);
+                }
             }  
         }
 

@@ -170,18 +170,35 @@ namespace Segmentation.Tests
         public void UndoOfALevelChangeBringsBackTheEarlierRegions()
         {
             Segmentator s = Segment(Level);
-            Bitmap before = (Bitmap)s.GetImage().Clone();
             s.SetLevel(Level - 1);
+            s.SetSmoothness(10);
             s.SetImage();
 
+            // the regions that come back are smoothed as last set
             Assert.Equal(Level, s.Undo());
             s.UpdateImage();
-            // UpdateImage repaints the regions; pixels that no region covered keep what was there
+            AssertRepainted(Rendered(Level, 10), s.GetImage());
+            s.SetSmoothness(0);
+            Assert.Equal(Level - 1, s.Redo());
+            s.UpdateImage();
+            AssertRepainted(Rendered(Level - 1, 0), s.GetImage());
+        }
+
+        static Bitmap Rendered(int level, float smoothness)
+        {
+            Segmentator s = Segment(level);
+            s.SetSmoothness(smoothness);
+            s.SetImage();
+            return s.GetImage();
+        }
+
+        // UpdateImage repaints the regions; pixels that no region covered keep what was there
+        static void AssertRepainted(Bitmap expected, Bitmap image)
+        {
             for (int y = 0; y < H; y++)
                 for (int x = 0; x < W; x++)
-                    if (before.GetPixel(x, y).ToArgb() != Color.White.ToArgb())
-                        Assert.Equal(before.GetPixel(x, y), s.GetImage().GetPixel(x, y));
-            Assert.Equal(Level - 1, s.Redo());
+                    if (expected.GetPixel(x, y).ToArgb() != Color.White.ToArgb())
+                        Assert.Equal(expected.GetPixel(x, y), image.GetPixel(x, y));
         }
 
         [Fact]
