@@ -404,7 +404,6 @@ namespace Segmentation
 				this.coords = new Point[2];
 				this.coords[0] = p1;
 				this.coords[1] = p2;
-				this.leftGroup = leftGroup;
 
 				if (p1.X == p2.X)
 				{

@@ -448,7 +448,6 @@ namespace Segmentation
                     for (int i = 0; i < r.oldGroups.Count; i++)
                     {
                         int ind = (int)r.oldGroups[i];
-                        Group gr = (Group)groups[ind];
                         Smooth(ind, borders.factor);
                     }
                     ArrayList sasiedzi = borders.NeighbourGroups(r.oldGroups);
@@ -457,7 +456,6 @@ namespace Segmentation
                     for (int i = 0; i < sasiedzi.Count; i++)
                     {
                         int ind = (int)sasiedzi[i];
-                        Group gr = (Group)groups[ind];
                         Smooth(ind, borders.factor);
                     }
                 }
@@ -484,7 +482,6 @@ namespace Segmentation
                     for (int i = 0; i < r.newGroups.Count; i++)
                     {
                         int ind = (int)r.newGroups[i];
-                        Group gr = (Group)groups[ind];
                         Smooth(ind, borders.factor);
                     }
 
@@ -493,7 +490,6 @@ namespace Segmentation
                     for (int i = 0; i < sasiedzi.Count; i++)
                     {
                         int ind = (int)sasiedzi[i];
-                        Group gr = (Group)groups[ind];
                         Smooth(ind, borders.factor);
                     }
                 }                
@@ -739,12 +735,10 @@ namespace Segmentation
             int y)
         {
             int i = *(baseParentPointer + x + y * width);
-            int level = 0;
             while ((i < length) &&
                 ((*(pyramidGroupPointer + i) == -1)))
             {
                 i = *(pyramidParentPointer + i);
-                level++;
             }
             return i;
         }
@@ -760,12 +754,10 @@ namespace Segmentation
             int* pyramidGroupPointer,
             int node)
         {
-            int level = 0;
             while ((node < length) &&
                 ((*(pyramidGroupPointer + node) == -1)))
             {
                 node = *(pyramidParentPointer + node);
-                level++;
             }
             return node;
         }
@@ -797,12 +789,10 @@ namespace Segmentation
         {
             int pre1 = -1;
             int i = *(baseParentPointer + x + y * width);
-            int level = 0;
             while (i < length && *(pyramidGroupPointer + i) == -1)
             {
                 pre1 = i;
                 i = *(pyramidParentPointer + i);
-                level++;
             }
             return pre1;
         }

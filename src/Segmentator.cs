@@ -250,7 +250,6 @@ public class Segmentator {
 
 		//set color and pen
 		Border border = (Border) pyramid.borders.allBorders[groupId];
-		Group group = (Group) pyramid.groups[border.groupId];
 		Color color = Color.Blue;
 		Pen pen = new Pen(color,2);
 
