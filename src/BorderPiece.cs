@@ -39,7 +39,7 @@ namespace Segmentation
 			this.height = height;
 			pixels = new ArrayList();
 			smoothPixels = new ArrayList();
-			factor = (float)0;
+			factor = 0;
 			angle = 0;
 		}
 
@@ -168,9 +168,9 @@ namespace Segmentation
 				}
 				else
 				{
-					float holderX = (float)0;
-					float holderY = (float)0;
-					float dividor = (float)0;
+					float holderX = 0;
+					float holderY = 0;
+					float dividor = 0;
 
 					for (int j=0; j < kernel.GetLength(0) && ((i - j) >= 0) && ((i + j) < pixels.Count); j++)
 					{
@@ -300,18 +300,18 @@ namespace Segmentation
 			int kernelLength = 1 + (int)Math.Ceiling(3 * sigma);
 			float[] kernel = new float[kernelLength];
 			float x, value;
-			float sum = (float)0;
+			float sum = 0;
 
 			for (int i = 0; i < kernelLength; i++)
 			{
-				x = (float)i;
+				x = i;
 				if (sigma > 0)
 				{
 					value = (float)(Math.Pow(2.71828f, (float) (-.5) * x * x / (sigma * sigma))/(sigma * 2.50663));
 				}
 				else 
 				{
-					value = (float)1;
+					value = 1;
 				}
 				kernel[i] = value;
 				sum += value;

@@ -617,11 +617,11 @@ namespace Segmentation
 
 						cur = vector;
 						piece = new BorderPiece ( vector.rightGroup, vector.leftGroup, width, height );
-						piece.pixels.Add ( ( Point ) vector.coords [0] );
+						piece.pixels.Add ( vector.coords [0] );
 
 						while ( ( !vector.Joins ( cur ) ) && ( ( vector.leftGroup == cur.leftGroup ) && ( vector.leftGroup != vector.rightGroup ) ) )
 						{
-							piece.pixels.Add ( ( Point ) vector.coords [1] );
+							piece.pixels.Add ( vector.coords [1] );
 							piece.angle += vector.turnAngle;
 
 							if ( ( vector.coords [0].X >= leftChanged ) && ( vector.coords [0].X < rightChanged ) && ( vector.coords [0].Y >= topChanged ) && ( vector.coords [0].Y < bottomChanged ) && ( vector.coords [1].X >= leftChanged ) && ( vector.coords [1].X < rightChanged ) && ( vector.coords [1].Y >= topChanged ) && ( vector.coords [1].Y < bottomChanged ) )
@@ -635,7 +635,7 @@ namespace Segmentation
 
 						if ( ( vector.Joins ( cur ) ) && ( ( vector.leftGroup == cur.leftGroup ) && ( vector.leftGroup != vector.rightGroup ) ) )
 						{							
-							piece.pixels.Add ( ( Point ) vector.coords [1] );
+							piece.pixels.Add ( vector.coords [1] );
 							if ( ( vector.coords [0].X >= leftChanged ) && ( vector.coords [0].X < rightChanged ) && ( vector.coords [0].Y >= topChanged ) && ( vector.coords [0].Y < bottomChanged ) && ( vector.coords [1].X >= leftChanged ) && ( vector.coords [1].X < rightChanged ) && ( vector.coords [1].Y >= topChanged ) && ( vector.coords [1].Y < bottomChanged ) )
 							{
 								short * val = vectorFieldPointer + vector.coords [0].X + vector.coords [0].Y * ( width + 1 );
@@ -740,11 +740,11 @@ namespace Segmentation
 
 					cur = vector;
 					piece = new BorderPiece ( vector.rightGroup, vector.leftGroup, width, height );
-					piece.pixels.Add ( ( Point ) vector.coords [0] );
+					piece.pixels.Add ( vector.coords [0] );
 
 					while ( ( !vector.Joins ( cur ) ) && ( ( vector.leftGroup == cur.leftGroup ) && ( vector.leftGroup != vector.rightGroup ) ) )
 					{
-						piece.pixels.Add ( ( Point ) vector.coords [1] );
+						piece.pixels.Add ( vector.coords [1] );
 						
 						short * val = ( vectorFieldPointer + vector.coords [0].X + vector.coords [0].Y * ( width + 1 ) );
 						*val = ( short ) ( *( val ) - vector.code );
@@ -755,7 +755,7 @@ namespace Segmentation
 					
 					if ( ( vector.Joins ( cur ) ) && ( ( vector.leftGroup == cur.leftGroup ) && ( vector.leftGroup != vector.rightGroup ) ) )
 					{
-						piece.pixels.Add ( ( Point ) vector.coords [1] );
+						piece.pixels.Add ( vector.coords [1] );
 						
 						short * val = vectorFieldPointer + vector.coords [0].X + vector.coords [0].Y * ( width + 1 );
 						*val = ( short ) ( *( val ) - vector.code );
@@ -780,7 +780,7 @@ namespace Segmentation
 		unsafe public void SetVectors ( int left, int right, int top, int bottom )
 		{
 			int* q = baseGroupPointer;
-			int* s = ( int * ) ( ( ( byte * ) baseGroupPointer ) + 4 );
+			int* s = baseGroupPointer + 1;
 			int* u = ( baseGroupPointer + width );
 
 			int topChanged = top - 1;
@@ -798,7 +798,7 @@ namespace Segmentation
 			for ( int j = topChanged; j < bottomChanged; j++ )
 			{
 				q = baseGroupPointer + j * width + leftChanged;
-				s = ( int * ) ( ( ( byte * ) ( baseGroupPointer + j * width ) ) + 4 ) + leftChanged;
+				s = baseGroupPointer + j * width + 1 + leftChanged;
 				u = ( baseGroupPointer + ( j + 1 ) * width ) + leftChanged;
 
 				for ( int i = leftChanged; i < rightChanged; i++ )
@@ -827,12 +827,12 @@ namespace Segmentation
 							{
 								if ( ( i == width - 1 ) || ( *q > *s ) )
 								{
-									short * val = ( ( short * ) ( vectorFieldPointer + i ) + 1 ) + j * ( width + 1 );
+									short * val = ( vectorFieldPointer + i + 1 ) + j * ( width + 1 );
 									*val = ( short ) ( *val + 1 );
 								}
 								else
 								{
-									short * val = ( ( short * ) ( vectorFieldPointer + i ) + 1 ) + ( j + 1 ) * ( width + 1 );
+									short * val = ( vectorFieldPointer + i + 1 ) + ( j + 1 ) * ( width + 1 );
 									*val = ( short ) ( *val + 4 );
 								}
 							}
@@ -841,7 +841,7 @@ namespace Segmentation
 							{
 								if ( ( j == height - 1 ) || ( *q > *u ) )
 								{
-									short * val = ( ( short * ) ( vectorFieldPointer + i ) + 1 ) + ( j + 1 ) * ( width + 1 );
+									short * val = ( vectorFieldPointer + i + 1 ) + ( j + 1 ) * ( width + 1 );
 									*val = ( short ) ( *val + 2 );
 								}
 								else
@@ -863,7 +863,7 @@ namespace Segmentation
 		unsafe public void SetVectors ()
 		{
 			int* q = baseGroupPointer;
-			int* s = ( int * ) ( ( ( byte * ) baseGroupPointer ) + 4 );
+			int* s = baseGroupPointer + 1;
 			int* u = ( baseGroupPointer + width );
 		
 			for ( int j = 1; j < height + 1; j++ )
@@ -906,12 +906,12 @@ namespace Segmentation
 					{						
 						if ( *q > *s ) 
 						{
-							short * val = ( ( short * ) ( vectorFieldPointer + i ) + 1 ) + j * ( width + 1 );
+							short * val = ( vectorFieldPointer + i + 1 ) + j * ( width + 1 );
 							*val = ( short ) ( *val + 1 );
 						}
 						else
 						{
-							short * val = ( ( short * ) ( vectorFieldPointer + i ) + 1 ) + ( j + 1 ) * ( width + 1 );							
+							short * val = ( vectorFieldPointer + i + 1 ) + ( j + 1 ) * ( width + 1 );							
 							*val = ( short ) ( *val + 4 );
 						}
 					}					
@@ -920,7 +920,7 @@ namespace Segmentation
 					{
 						if (  ( *q > *u ) )
 						{
-							short * val = ( ( short * ) ( vectorFieldPointer + i ) + 1 ) + ( j + 1 ) * ( width + 1 );
+							short * val = ( vectorFieldPointer + i + 1 ) + ( j + 1 ) * ( width + 1 );
 							*val = ( short ) ( *val + 2 );
 						}
 						else
