@@ -31,10 +31,10 @@ namespace Segmentation
 		/// <summary>
 		/// Constructor.
 		/// </summary>
-		public BorderPiece(int rightGroupid, int leftGroupId, int width, int height)
+		public BorderPiece(int rightGroupId, int leftGroupId, int width, int height)
 		{
 			this.leftGroupId = leftGroupId;
-			this.rightGroupId = rightGroupid;
+			this.rightGroupId = rightGroupId;
 			this.width = width;
 			this.height = height;
 			pixels = new ArrayList();

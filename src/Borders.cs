@@ -62,9 +62,9 @@ namespace Segmentation
 			int top = height;
 			int bottom = 0;
 
-			for ( int gg = 0; gg < oldGroups.Count; gg++ )
+			for ( int gIndex = 0; gIndex < oldGroups.Count; gIndex++ )
 			{
-				int gId = ( int ) oldGroups [gg];
+				int gId = ( int ) oldGroups [gIndex];
 				Group g = ( Group ) pyr.groups [gId];
 				Border oldBorder = ( Border ) pyr.borders.allBorders [g.id];
 
@@ -644,9 +644,9 @@ namespace Segmentation
 						}
 
 						//_only add, if the piece contains any group id from the passed array
-						for ( int gg = 0; gg < groups.Count; gg++ )
+						for ( int gIndex = 0; gIndex < groups.Count; gIndex++ )
 						{
-							int gId = ( int ) groups [gg];
+							int gId = ( int ) groups [gIndex];
 							Group g = ( Group ) pyr.groups [gId];
 							if ( ( piece.leftGroupId == g.id ) || ( piece.rightGroupId == g.id ) )
 							{
@@ -992,7 +992,7 @@ namespace Segmentation
 		}
 		unsafe private Vector PrevVector ( Vector vector )
 		{
-			Vector nextVector = new Vector ();
+			Vector prevVector = new Vector ();
 			
 			Point from = vector.coords [1];//_to, in fact
 			Point to = vector.coords [0];//_from
@@ -1029,14 +1029,14 @@ namespace Segmentation
 
 			for ( int i = 2; i >= 0; i-- )
 			{
-				nextVector = new Vector ( next [i], to, baseGroupPointer, width, height, false );				
-				if ( ( nextVector.leftGroup != nextVector.rightGroup ) && ( nextVector.rightGroup == vector.rightGroup ) )
+				prevVector = new Vector ( next [i], to, baseGroupPointer, width, height, false );				
+				if ( ( prevVector.leftGroup != prevVector.rightGroup ) && ( prevVector.rightGroup == vector.rightGroup ) )
 				{
-					return nextVector;
+					return prevVector;
 				}
 			}
 
-			return nextVector;
+			return prevVector;
 		}
 	}
 }

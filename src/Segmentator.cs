@@ -148,8 +148,8 @@ public class Segmentator {
 			y = (int)(y/scale);
 			pyramid.SetColor(color,x,y);
 			int lastRecord = pyramid.records.Count - 1;
-			Record rr = (Record)pyramid.records[lastRecord];
-			int newGroup = rr.groupId;
+			Record record = (Record)pyramid.records[lastRecord];
+			int newGroup = record.groupId;
 			newGroups.Clear();
 			newGroups.Add(newGroup);
 		}
@@ -180,8 +180,8 @@ public class Segmentator {
 		pyramid.Split(x,y);
 
 		int lastRecord = pyramid.records.Count - 1;
-		Record rr = (Record)pyramid.records[lastRecord];
-		newGroups = (ArrayList) rr.newGroups.Clone();
+		Record record = (Record)pyramid.records[lastRecord];
+		newGroups = (ArrayList) record.newGroups.Clone();
 		ArrayList neigh = pyramid.borders.NeighbourGroups(newGroups);
 
 		for (int i = 0; i < neigh.Count; i++){
@@ -198,8 +198,8 @@ public class Segmentator {
 		pyramid.Merge(x1,y1,x2,y2);
 
 		int lastRecord = pyramid.records.Count - 1;
-		Record rr = (Record)pyramid.records[lastRecord];
-		newGroups = (ArrayList) rr.newGroups.Clone();
+		Record record = (Record)pyramid.records[lastRecord];
+		newGroups = (ArrayList) record.newGroups.Clone();
 		ArrayList neigh = pyramid.borders.NeighbourGroups(newGroups);
 
 		for (int i = 0; i < neigh.Count; i++){
@@ -264,12 +264,12 @@ public class Segmentator {
 			Point lastSPoint = new Point(-1,-1);
 
 			Point[] boundary;
-			int cc = 0;
+			int boundaryLength = 0;
 			for (int j = 0; j < assembly.pieces.Count; j++){
 				BorderPiece piece = (BorderPiece) pyramid.borders.pieces[(int)assembly.pieces[j]];
-				cc += piece.Length();
+				boundaryLength += piece.Length();
 			}
-			boundary = new Point[cc];
+			boundary = new Point[boundaryLength];
 
 			int next = 0;
 			for (int j = 0; j < assembly.pieces.Count; j++){
@@ -346,7 +346,7 @@ public class Segmentator {
 		holeRegion.MakeEmpty();
 
 		//another boundary path - collects the boundaries of all assemblies
-		GraphicsPath pp = new GraphicsPath();
+		GraphicsPath boundaryPath = new GraphicsPath();
 		Pen pen = new Pen(color,1);
 		Pen penBlack = new Pen(Color.Black,1);
 		Brush brush = new SolidBrush(color);
@@ -363,12 +363,12 @@ public class Segmentator {
 			Point lastSPoint = new Point(-1,-1);
 
 			Point[] boundary;
-			int cc = 0;
+			int boundaryLength = 0;
 			for (int j = 0; j < assembly.pieces.Count; j++){
 				BorderPiece piece = (BorderPiece) pyramid.borders.pieces[(int)assembly.pieces[j]];
-				cc += piece.Length();
+				boundaryLength += piece.Length();
 			}
-			boundary = new Point[cc];
+			boundary = new Point[boundaryLength];
 
 			int next = 0;
 			for (int j = 0; j < assembly.pieces.Count; j++){
@@ -407,14 +407,14 @@ public class Segmentator {
 
 			if (boundary.GetLength(0) == 1){
 				polygon.AddLine(boundary[0],boundary[0]);
-				pp.AddLine(boundary[0],boundary[0]);
+				boundaryPath.AddLine(boundary[0],boundary[0]);
 			}else if (boundary.GetLength(0) == 2) {
 				polygon.AddLine(boundary[0],boundary[1]);
-				pp.AddLine(boundary[0],boundary[1]);
+				boundaryPath.AddLine(boundary[0],boundary[1]);
 			}
 			else if ((boundary.GetLength(0) == 4) && (boundary[0] == boundary[1]) && (boundary[1] == boundary[2]) && (boundary[2] == boundary[3]) ){
 				polygon.AddLine(boundary[0],boundary[1]);
-				pp.AddLine(boundary[0],boundary[1]);
+				boundaryPath.AddLine(boundary[0],boundary[1]);
 				Region reg = new Region(new System.Drawing.Rectangle(boundary[0],new System.Drawing.Size(1,1)));
 				if (assembly.external){
 					groupRegion.Union(reg);
@@ -423,7 +423,7 @@ public class Segmentator {
 				}
 			}else if (boundary.GetLength(0) >= 2) {
 				polygon.AddCurve(boundary);
-				pp.AddCurve(boundary);
+				boundaryPath.AddCurve(boundary);
 				polygon.CloseFigure();
 				Region reg = new Region(polygon);
 				if (assembly.external){
@@ -433,7 +433,7 @@ public class Segmentator {
 				}
 			}
 
-			pp.CloseFigure();
+			boundaryPath.CloseFigure();
 
 			if (generateTutorial){
 				int ext = 0;
@@ -460,7 +460,7 @@ public class Segmentator {
 		if (colors){
 			//fill region
 			gr.FillRegion(brush,groupRegion);
-			gr.DrawPath(pen,pp);
+			gr.DrawPath(pen,boundaryPath);
 		}
 		if (outlines && !colors){
 			//fill white
@@ -468,10 +468,10 @@ public class Segmentator {
 		}
 		if (outlines){
 			//draw borders
-			gr.DrawPath(penBlack,pp);
+			gr.DrawPath(penBlack,boundaryPath);
 		}
 
-		pp.Dispose();
+		boundaryPath.Dispose();
 		pen.Dispose();
 		penBlack.Dispose();
 		brush.Dispose();
